@@ -362,8 +362,7 @@ namespace Universal.Common.Reflection
             }
 
             // Resolves a group that holds a single token: a parameter, a constant or a member
-            // access. Numeric literals here accept no minus sign, so a lone negative number is not
-            // parsed by this path.
+            // access. Numeric literals may carry a minus sign, as on the binary path.
             Expression ResolveUnaryExpression(ExpressionComponent expressionComponent)
             {
                 var expressionString = expressionComponent.ExpressionString;
@@ -378,11 +377,11 @@ namespace Universal.Common.Reflection
                     {
                         return Expression.Constant(expressionComponent.ExpressionString.Substring(1, expressionComponent.ExpressionString.Length - 2));
                     }
-                    else if (expressionComponent.ExpressionString.All(x => "0123456789".Contains(x)))
+                    else if (expressionComponent.ExpressionString.All(x => "-0123456789".Contains(x)))
                     {
                         return Expression.Constant(expressionComponent.ExpressionString.Parse<Int32>());
                     }
-                    else if (expressionComponent.ExpressionString.All(x => "0123456789.".Contains(x)))
+                    else if (expressionComponent.ExpressionString.All(x => "-0123456789.".Contains(x)))
                     {
                         return Expression.Constant(expressionComponent.ExpressionString.Parse<Double>());
                     }

@@ -142,9 +142,8 @@ namespace Universal.Common.Reflection.Extensions
         {
             if (Type.IsArray)
             {
-                // An array counts only when its element type is already in the set. A struct
-                // element type that has not been checked yet gives false.
-                return BlittableTypes.Contains(Type.GetElementType());
+                // An array counts when its element type is a blittable value type.
+                return Type.GetElementType().IsValueType && Type.GetElementType().IsBlittable();
             }
 
             if (BlittableTypes.Contains(Type))
@@ -152,7 +151,9 @@ namespace Universal.Common.Reflection.Extensions
                 return true;
             }
 
-            if (Type.IsValueType)
+            // bool and char, the primitives left out of the set, are not blittable, and their
+            // own fields are not walked.
+            if (Type.IsValueType && !Type.IsPrimitive)
             {
                 var structLayoutAttribute = Type.GetCustomAttribute<StructLayoutAttribute>();
 
@@ -220,9 +221,9 @@ namespace Universal.Common.Reflection.Extensions
             {
                 try
                 {
-                    // The lambda is only used to get a MethodInfo for AttemptImplicitCast, which
-                    // is then closed over from and to and invoked.
-                    Expression<Func<bool>> expression = () => AttemptImplicitCast<object, object>();
+                    // The lambda is only used to get a MethodInfo for AttemptExplicitCast, which
+                    // is then closed over from and to and invoked. No throw means castable.
+                    Expression<Action> expression = () => AttemptExplicitCast<object, object>();
                     if (expression == null)
                     {
                         throw new NullReferenceException();
@@ -230,10 +231,11 @@ namespace Universal.Common.Reflection.Extensions
 
                     // If MakeGenericMethod or Invoke throws, for example on a pointer or byref
                     // type, the pair is treated as not castable.
-                    CanCast = (bool)((MethodCallExpression)expression.Body)
+                    ((MethodCallExpression)expression.Body)
                         .Method.GetGenericMethodDefinition()
                         .MakeGenericMethod(from, to)
                         .Invoke(null, new object[0]);
+                    CanCast = true;
                 }
                 catch (Exception)
                 {
@@ -443,11 +445,9 @@ namespace Universal.Common.Reflection.Extensions
                 var genericInterfaceType = (from.IsInterface && from.IsGenericType) ? from : ((to.IsInterface && to.IsGenericType) ? to : null);
                 if (genericInterfaceType != null)
                 {
-                    // The generic arguments are always taken from to, even when from is the
-                    // interface.
                     return ArrayPart.GetInterfaces()
                         .Any(i => i.IsGenericType && i.GetGenericTypeDefinition() == genericInterfaceType.GetGenericTypeDefinition()
-                            && i.GetGenericArguments().Zip(to.GetGenericArguments(), (ia, ta) => ta.IsAssignableFrom(ia) || ia.IsAssignableFrom(ta)).All(b => b));
+                            && i.GetGenericArguments().Zip(genericInterfaceType.GetGenericArguments(), (ia, ta) => ta.IsAssignableFrom(ia) || ia.IsAssignableFrom(ta)).All(b => b));
                 }
             }
 

@@ -39,6 +39,14 @@ namespace Universal.Common.Reflection.Tests
         }
 
         [Fact]
+        public void DeserializeLambdaExpression_ParsesALoneNegativeNumber()
+        {
+            Assert.Equal(-5, ((Func<int, int>)ExpressionUtility.DeserializeLambdaExpression("x => -5", typeof(int)).Compile())(0));
+            Assert.True(((Func<int, bool>)ExpressionUtility.DeserializeLambdaExpression("x => (x > (-3))", typeof(int)).Compile())(-1));
+            Assert.Equal(typeof(double), ExpressionUtility.DeserializeLambdaExpression("x => -1.5", typeof(int)).Body.Type);
+        }
+
+        [Fact]
         public void DeserializeLambdaExpression_RejectsMalformedText()
         {
             Assert.Throws<ArgumentException>(() => ExpressionUtility.DeserializeLambdaExpression("x.Age > 18", typeof(Person)));

@@ -38,6 +38,8 @@ namespace Universal.Common.Reflection.Tests.Extensions
         public interface IAged : INamed { int Age { get; } }
         public struct Pair { public int A; public double B; }
         public struct Named { public int A; public string Name; }
+        public struct Cell { public int A; public double B; }
+        public struct Flagged { public int A; public bool F; }
 
         [Fact]
         public void IsImplicitlyCastableTo()
@@ -55,6 +57,24 @@ namespace Universal.Common.Reflection.Tests.Extensions
             Assert.False(typeof(Money).IsCastableTo(typeof(string)));
             Assert.True(typeof(INamed).IsCastableTo(typeof(Base)));
             Assert.True(typeof(int?).IsCastableTo(typeof(long)));
+        }
+
+        [Fact]
+        public void IsCastableTo_AllowsExplicitValueTypeConversions()
+        {
+            Assert.True(typeof(double).IsCastableTo(typeof(int)));
+            Assert.True(typeof(long).IsCastableTo(typeof(byte)));
+            Assert.False(typeof(int).IsCastableTo(typeof(DateTime)));
+            Assert.False(typeof(int).IsCastableTo(typeof(string)));
+        }
+
+        [Fact]
+        public void IsCastableTo_ComparesArrayElementsWithGenericInterfaceArguments()
+        {
+            Assert.False(typeof(IList<int>).IsCastableTo(typeof(string[])));
+            Assert.True(typeof(IList<string>).IsCastableTo(typeof(string[])));
+            Assert.True(typeof(string[]).IsCastableTo(typeof(IList<string>)));
+            Assert.False(typeof(string[]).IsCastableTo(typeof(IList<int>)));
         }
 
         [Fact]
@@ -105,6 +125,23 @@ namespace Universal.Common.Reflection.Tests.Extensions
             Assert.False(typeof(Holder).IsPinnable());
             Assert.False(typeof(string).IsPinnable());
             Assert.True(typeof(double[]).IsPinnable());
+        }
+
+        [Fact]
+        public void IsBlittable_DecidesArraysFromTheirElementType()
+        {
+            Assert.True(typeof(Cell[]).IsBlittable());
+            Assert.False(typeof(int[][]).IsBlittable());
+            Assert.False(typeof(string[]).IsBlittable());
+        }
+
+        [Fact]
+        public void IsBlittable_RejectsBoolAndChar()
+        {
+            Assert.False(typeof(bool).IsBlittable());
+            Assert.False(typeof(char).IsBlittable());
+            Assert.False(typeof(Flagged).IsBlittable());
+            Assert.True(typeof(Pair).IsBlittable());
         }
     }
 }
