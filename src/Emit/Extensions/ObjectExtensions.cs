@@ -105,11 +105,14 @@ namespace Universal.Common.Reflection.Emit.Extensions
                         GetMethod = classType.DefineMethod("get_" + Property.Name, MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.Family | MethodAttributes.SpecialName | MethodAttributes.Virtual | MethodAttributes.FamANDAssem, Property.PropertyType, Type.EmptyTypes);
 
                     ILGenerator GetMethodILGenerator = GetMethod.GetILGenerator();
-                    GetMethodILGenerator.Emit(OpCodes.Ldarg_0);
-                    GetMethodILGenerator.Emit(OpCodes.Ldfld, Field);
                     // Callvirt on the instance field works for reference types only. A static
-                    // getter would be called with an extra argument.
-                    GetMethodILGenerator.EmitCall(OpCodes.Callvirt, Property.GetGetMethod(), Type.EmptyTypes);
+                    // getter is called directly, without the wrapped object.
+                    if (!Property.GetGetMethod().IsStatic)
+                    {
+                        GetMethodILGenerator.Emit(OpCodes.Ldarg_0);
+                        GetMethodILGenerator.Emit(OpCodes.Ldfld, Field);
+                    }
+                    GetMethodILGenerator.EmitCall(Property.GetGetMethod().IsStatic ? OpCodes.Call : OpCodes.Callvirt, Property.GetGetMethod(), Type.EmptyTypes);
                     GetMethodILGenerator.Emit(OpCodes.Ret);
 
                     PropertySetter.SetGetMethod(GetMethod);
@@ -125,10 +128,13 @@ namespace Universal.Common.Reflection.Emit.Extensions
                         SetMethod = classType.DefineMethod("set_" + Property.Name, MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.Family | MethodAttributes.SpecialName | MethodAttributes.Virtual | MethodAttributes.FamANDAssem, null, new Type[] { Property.PropertyType });
 
                     ILGenerator SetMethodILGenerator = SetMethod.GetILGenerator();
-                    SetMethodILGenerator.Emit(OpCodes.Ldarg_0);
-                    SetMethodILGenerator.Emit(OpCodes.Ldfld, Field);
+                    if (!Property.GetSetMethod().IsStatic)
+                    {
+                        SetMethodILGenerator.Emit(OpCodes.Ldarg_0);
+                        SetMethodILGenerator.Emit(OpCodes.Ldfld, Field);
+                    }
                     SetMethodILGenerator.Emit(OpCodes.Ldarg_1);
-                    SetMethodILGenerator.EmitCall(OpCodes.Callvirt, Property.GetSetMethod(), Type.EmptyTypes);
+                    SetMethodILGenerator.EmitCall(Property.GetSetMethod().IsStatic ? OpCodes.Call : OpCodes.Callvirt, Property.GetSetMethod(), Type.EmptyTypes);
                     SetMethodILGenerator.Emit(OpCodes.Ret);
 
                     PropertySetter.SetSetMethod(SetMethod);
@@ -148,15 +154,19 @@ namespace Universal.Common.Reflection.Emit.Extensions
                 MethodBuilder MethodOverride = classType.DefineMethod(Method.Name, MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.Family | MethodAttributes.FamANDAssem, Method.ReturnType, Method.GetParameters().Select(x => x.ParameterType).ToArray());
 
                 ILGenerator IO = MethodOverride.GetILGenerator();
-                IO.Emit(OpCodes.Ldarg_0);
-                IO.Emit(OpCodes.Ldfld, Field);
+                // A static method is called directly, without the wrapped object.
+                if (!Method.IsStatic)
+                {
+                    IO.Emit(OpCodes.Ldarg_0);
+                    IO.Emit(OpCodes.Ldfld, Field);
+                }
                 for (int i = 0; i < Method.GetParameters().Length; i++)
                 {
                     // The arguments are 1-based because argument 0 is the proxy itself. The short
                     // cast limits this to 32767 parameters.
-                    IO.Emit(OpCodes.Ldarg, (short)i + 1);
+                    IO.Emit(OpCodes.Ldarg, (short)(i + 1));
                 }
-                IO.EmitCall(OpCodes.Callvirt, Method, Type.EmptyTypes);
+                IO.EmitCall(Method.IsStatic ? OpCodes.Call : OpCodes.Callvirt, Method, Type.EmptyTypes);
                 IO.Emit(OpCodes.Ret);
 
                 if (InterfaceMethod != null)
@@ -181,10 +191,13 @@ namespace Universal.Common.Reflection.Emit.Extensions
                     MethodBuilder EventOverride = classType.DefineMethod("add_" + Event.Name, MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.Family | MethodAttributes.SpecialName | MethodAttributes.Virtual | MethodAttributes.FamANDAssem, null, new Type[] { Event.EventHandlerType });
 
                     ILGenerator IO = EventOverride.GetILGenerator();
-                    IO.Emit(OpCodes.Ldarg_0);
-                    IO.Emit(OpCodes.Ldfld, Field);
+                    if (!Event.GetAddMethod().IsStatic)
+                    {
+                        IO.Emit(OpCodes.Ldarg_0);
+                        IO.Emit(OpCodes.Ldfld, Field);
+                    }
                     IO.Emit(OpCodes.Ldarg_1);
-                    IO.EmitCall(OpCodes.Callvirt, Event.GetAddMethod(), Type.EmptyTypes);
+                    IO.EmitCall(Event.GetAddMethod().IsStatic ? OpCodes.Call : OpCodes.Callvirt, Event.GetAddMethod(), Type.EmptyTypes);
                     IO.Emit(OpCodes.Ret);
 
                     EventBuilder.SetAddOnMethod(EventOverride);
@@ -202,10 +215,13 @@ namespace Universal.Common.Reflection.Emit.Extensions
                     MethodBuilder EventOverride = classType.DefineMethod("remove_" + Event.Name, MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.Family | MethodAttributes.SpecialName | MethodAttributes.Virtual | MethodAttributes.FamANDAssem, null, new Type[] { Event.EventHandlerType });
 
                     ILGenerator IO = EventOverride.GetILGenerator();
-                    IO.Emit(OpCodes.Ldarg_0);
-                    IO.Emit(OpCodes.Ldfld, Field);
+                    if (!Event.GetRemoveMethod().IsStatic)
+                    {
+                        IO.Emit(OpCodes.Ldarg_0);
+                        IO.Emit(OpCodes.Ldfld, Field);
+                    }
                     IO.Emit(OpCodes.Ldarg_1);
-                    IO.EmitCall(OpCodes.Callvirt, Event.GetRemoveMethod(), Type.EmptyTypes);
+                    IO.EmitCall(Event.GetRemoveMethod().IsStatic ? OpCodes.Call : OpCodes.Callvirt, Event.GetRemoveMethod(), Type.EmptyTypes);
                     IO.Emit(OpCodes.Ret);
 
                     EventBuilder.SetRemoveOnMethod(EventOverride);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -10,7 +11,7 @@ namespace Universal.Common.Reflection.Emit.Extensions
 {
     public static class TypeExtensions
     {
-        private static Dictionary<Type, Type> mInterfaceTypeProxyValueTypeMap = new Dictionary<Type, Type>();
+        private static ConcurrentDictionary<Type, Type> mInterfaceTypeProxyValueTypeMap = new ConcurrentDictionary<Type, Type>();
 
         /// <summary>
         /// Returns a sealed value type implementing the interface. The type is built once per
@@ -23,8 +24,8 @@ namespace Universal.Common.Reflection.Emit.Extensions
                 throw new ArgumentException("Provided argument must be an interface type.");
             }
 
-            // The cache is a plain Dictionary with no locking, so concurrent first calls for the
-            // same interface may race.
+            // Concurrent first calls for the same interface may each build a type, but only the
+            // first one cached is returned.
             if (mInterfaceTypeProxyValueTypeMap.ContainsKey(interfaceType))
             {
                 return mInterfaceTypeProxyValueTypeMap[interfaceType];
@@ -76,21 +77,25 @@ namespace Universal.Common.Reflection.Emit.Extensions
 
                 // The Emit statements up until the Stfld statement call the property on the given interface instance at the given argument
                 // position (1) and set the underlying field equal to the return value.
-                constructorIlGen.Emit(OpCodes.Ldarg_0);
-                // Argument 1 is the interface instance passed to the public constructor; each
-                // property is read once here and the result is stored.
-                constructorIlGen.Emit(OpCodes.Ldarg_1);
-                if ((propertyInfo.GetGetMethod().CallingConvention & CallingConventions.VarArgs) == CallingConventions.VarArgs)
+                // A write-only property has nothing to read, so its field keeps its default.
+                if (propertyInfo.CanRead)
                 {
-                    // Get vararg method
-                    constructorIlGen.EmitCall(OpCodes.Callvirt, propertyInfo.GetGetMethod(), Type.EmptyTypes);
+                    constructorIlGen.Emit(OpCodes.Ldarg_0);
+                    // Argument 1 is the interface instance passed to the public constructor; each
+                    // property is read once here and the result is stored.
+                    constructorIlGen.Emit(OpCodes.Ldarg_1);
+                    if ((propertyInfo.GetGetMethod().CallingConvention & CallingConventions.VarArgs) == CallingConventions.VarArgs)
+                    {
+                        // Get vararg method
+                        constructorIlGen.EmitCall(OpCodes.Callvirt, propertyInfo.GetGetMethod(), Type.EmptyTypes);
+                    }
+                    else
+                    {
+                        // Get method
+                        constructorIlGen.EmitCall(OpCodes.Callvirt, propertyInfo.GetGetMethod(), null);
+                    }
+                    constructorIlGen.Emit(OpCodes.Stfld, fieldBuilder);
                 }
-                else
-                {
-                    // Get method
-                    constructorIlGen.EmitCall(OpCodes.Callvirt, propertyInfo.GetGetMethod(), null);
-                }
-                constructorIlGen.Emit(OpCodes.Stfld, fieldBuilder);
 
                 // The Emit statements up until Add are used to apply the underlying property to the working total of the
                 // hash code function. The statements call get_hashcode if the underlying property type is a value type otherwise call
@@ -120,14 +125,17 @@ namespace Universal.Common.Reflection.Emit.Extensions
                 if (fieldBuilder.FieldType.IsValueType)
                 {
                     getHashCodeIlGen.Emit(OpCodes.Ldflda, fieldBuilder);
-                    // A value-type field is called through its address with call, so the struct is
-                    // not boxed and its own GetHashCode is used.
-                    getHashCodeIlGen.EmitCall(OpCodes.Call, fieldBuilder.FieldType.GetMethod("GetHashCode", Type.EmptyTypes), Type.EmptyTypes);
+                    // A value-type field is called through its address with a constrained callvirt,
+                    // so a struct's own GetHashCode runs unboxed, and an enum or a struct without
+                    // one is boxed for the inherited method.
+                    getHashCodeIlGen.Emit(OpCodes.Constrained, fieldBuilder.FieldType);
+                    getHashCodeIlGen.EmitCall(OpCodes.Callvirt, fieldBuilder.FieldType.GetMethod("GetHashCode", Type.EmptyTypes), Type.EmptyTypes);
                 }
                 else
                 {
                     getHashCodeIlGen.Emit(OpCodes.Ldfld, fieldBuilder);
-                    getHashCodeIlGen.EmitCall(OpCodes.Callvirt, fieldBuilder.FieldType.GetMethod("GetHashCode", Type.EmptyTypes), Type.EmptyTypes);
+                    // An interface declares no GetHashCode, so object's is called virtually.
+                    getHashCodeIlGen.EmitCall(OpCodes.Callvirt, fieldBuilder.FieldType.GetMethod("GetHashCode", Type.EmptyTypes) ?? typeof(object).GetMethod("GetHashCode", Type.EmptyTypes), Type.EmptyTypes);
                 }
 
                 getHashCodeIlGen.Emit(OpCodes.Br_S, exitLabel);
@@ -185,9 +193,9 @@ namespace Universal.Common.Reflection.Emit.Extensions
             getHashCodeIlGen.Emit(OpCodes.Ret);
             builder.DefineMethodOverride(getHashCodeMethodBuilder, getHashCodeMethod);
 
-            // Implement interface events.
-            foreach (EventInfo eventInfo in interfaceType.GetEvents(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic |
-                BindingFlags.FlattenHierarchy))
+            // Implement interface events, including those declared on base interfaces.
+            foreach (EventInfo eventInfo in interfaceType.GetInterfaces().Prepend(interfaceType).SelectMany(x => x.GetEvents(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic |
+                BindingFlags.FlattenHierarchy)))
             {
                 EventBuilder eventBuilder = builder.DefineEvent(eventInfo.Name, eventInfo.Attributes, eventInfo.EventHandlerType);
                 MethodBuilder addEventBuilder = builder.DefineMethod($"add_{eventInfo.Name}", MethodAttributes.FamANDAssem | 
@@ -208,10 +216,10 @@ namespace Universal.Common.Reflection.Emit.Extensions
                 overriddenMethodInfos.Add(eventInfo.RemoveMethod);
             }
 
-            // Define an override for all methods declared on the interface that were not already overridden during property and event
-            // implementation.
-            foreach (MethodInfo implmentedMethodInfo in interfaceType.GetMethods(BindingFlags.Instance | BindingFlags.Public |
-                BindingFlags.NonPublic | BindingFlags.FlattenHierarchy).Except(overriddenMethodInfos))
+            // Define an override for all methods declared on the interface or its base interfaces that were not already overridden
+            // during property and event implementation.
+            foreach (MethodInfo implmentedMethodInfo in interfaceType.GetInterfaces().Prepend(interfaceType).SelectMany(x => x.GetMethods(BindingFlags.Instance | BindingFlags.Public |
+                BindingFlags.NonPublic | BindingFlags.FlattenHierarchy)).Except(overriddenMethodInfos))
             {
                 MethodBuilder implementedMethodBuilder = builder.DefineMethod(implmentedMethodInfo.Name, MethodAttributes.FamANDAssem |
                     MethodAttributes.Family | MethodAttributes.Virtual, implmentedMethodInfo.ReturnType,
@@ -224,10 +232,7 @@ namespace Universal.Common.Reflection.Emit.Extensions
             // The type is only cached after it is created, so a failure during building leaves
             // nothing cached and the next call tries again.
             Type type = builder.CreateTypeInfo();
-            // Add throws if another thread cached the same interface first.
-            mInterfaceTypeProxyValueTypeMap.Add(interfaceType, type);
-
-            return type;
+            return mInterfaceTypeProxyValueTypeMap.GetOrAdd(interfaceType, type);
         }
     }
 }

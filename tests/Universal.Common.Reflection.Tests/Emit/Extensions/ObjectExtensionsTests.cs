@@ -10,6 +10,8 @@ namespace Universal.Common.Reflection.Tests.Emit.Extensions
         {
             string Name { get; set; }
             string Greet(string greeting, int times);
+            string Shout(string text);
+            int Count { get; }
             event EventHandler Greeted;
         }
 
@@ -22,6 +24,8 @@ namespace Universal.Common.Reflection.Tests.Emit.Extensions
                 return string.Join(" ", System.Linq.Enumerable.Repeat(greeting + " " + Name, times));
             }
             public event EventHandler Greeted;
+            public static string Shout(string text) { return text.ToUpper(); }
+            public static int Count { get { return 3; } }
         }
 
         public interface IPoint
@@ -55,6 +59,8 @@ namespace Universal.Common.Reflection.Tests.Emit.Extensions
             Assert.Equal("Bob", greeter.Name);
             Assert.Equal("Hi Bob Hi Bob", proxy.Greet("Hi", 2));
             Assert.Equal(1, raised);
+            Assert.Equal("HI", proxy.Shout("hi"));
+            Assert.Equal(3, proxy.Count);
         }
 
         [Fact]
