@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
@@ -194,13 +195,12 @@ namespace Universal.Common.Reflection
                     }
                     else if (lhsResolvedExpressionType == ExpressionType.MemberAccess)
                     {
-                        // Only the text before the first dot and the text right after it are used.
-                        // The member is looked up by name: fields first, then properties, then
-                        // methods.
+                        // The text before the first dot names the parameter, and each later part a
+                        // member of the previous result. Each member is looked up by name: fields
+                        // first, then properties, then methods.
                         var parameterName = lhsString.Split(new[] { "." }, StringSplitOptions.RemoveEmptyEntries)[0].Trim();
-                        var memberName = lhsString.Split(new[] { "." }, StringSplitOptions.RemoveEmptyEntries)[1].Trim();
                         var parameterExpression = parameterExpressions.Single(x => x.Name == parameterName);
-                        lhsExpressionComponent.Expression = Expression.MakeMemberAccess(parameterExpression, parameterExpression.Type.GetRuntimeFields().FirstOrDefault(x => x.Name == memberName) ?? (MemberInfo)parameterExpression.Type.GetRuntimeProperties().FirstOrDefault(x => x.Name == memberName) ?? parameterExpression.Type.GetRuntimeMethods().FirstOrDefault(x => x.Name == memberName));
+                        lhsExpressionComponent.Expression = lhsString.Split(new[] { "." }, StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(x => x.Trim()).Aggregate((Expression)parameterExpression, (expression, memberName) => Expression.MakeMemberAccess(expression, expression.Type.GetRuntimeFields().FirstOrDefault(x => x.Name == memberName) ?? (MemberInfo)expression.Type.GetRuntimeProperties().FirstOrDefault(x => x.Name == memberName) ?? expression.Type.GetRuntimeMethods().FirstOrDefault(x => x.Name == memberName)));
                     }
                 }
                 if (rhsExpressionComponent.Expression == null)
@@ -214,15 +214,15 @@ namespace Universal.Common.Reflection
                     else if (lhsResolvedExpressionType == ExpressionType.MemberAccess)
                     {
                         var parameterName = rhsString.Split(new[] { "." }, StringSplitOptions.RemoveEmptyEntries)[0].Trim();
-                        var memberName = rhsString.Split(new[] { "." }, StringSplitOptions.RemoveEmptyEntries)[1].Trim();
                         var parameterExpression = parameterExpressions.Single(x => x.Name == parameterName);
-                        rhsExpressionComponent.Expression = Expression.MakeMemberAccess(parameterExpression, parameterExpression.Type.GetRuntimeFields().FirstOrDefault(x => x.Name == memberName) ?? (MemberInfo)parameterExpression.Type.GetRuntimeProperties().FirstOrDefault(x => x.Name == memberName) ?? parameterExpression.Type.GetRuntimeMethods().FirstOrDefault(x => x.Name == memberName));
+                        rhsExpressionComponent.Expression = rhsString.Split(new[] { "." }, StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(x => x.Trim()).Aggregate((Expression)parameterExpression, (expression, memberName) => Expression.MakeMemberAccess(expression, expression.Type.GetRuntimeFields().FirstOrDefault(x => x.Name == memberName) ?? (MemberInfo)expression.Type.GetRuntimeProperties().FirstOrDefault(x => x.Name == memberName) ?? expression.Type.GetRuntimeMethods().FirstOrDefault(x => x.Name == memberName)));
                     }
                 }
 
-                // Constants come second so the opposite side's type is already known. For example,
-                // in "x.D > 5" with a double D, the 5 becomes 5.0 (double). With an int member, or
-                // a constant on both sides, it becomes Int32.
+                // Constants come second so the opposite side's type is already known. A numeric
+                // literal takes a numeric opposite side's type, nullable included: in "x.D > 5"
+                // with a double D, the 5 becomes 5.0 (double). With a constant on both sides, or a
+                // non-numeric opposite side, it becomes Int32, or Double when it has a dot.
                 if (lhsExpressionComponent.Expression == null)
                 {
                     var expressionString2 = lhsExpressionComponent.ExpressionString;
@@ -233,20 +233,14 @@ namespace Universal.Common.Reflection
                         {
                             lhsExpressionComponent.Expression = Expression.Constant(expressionString2.Substring(1, expressionString2.Length - 2));
                         }
+                        else if (rhsExpressionComponent.Expression != null && expressionString2.All(x => "-0123456789.".Contains(x))
+                            && Type.GetTypeCode(Nullable.GetUnderlyingType(rhsExpressionComponent.Expression.Type) ?? rhsExpressionComponent.Expression.Type) is >= TypeCode.SByte and <= TypeCode.Decimal)
+                        {
+                            lhsExpressionComponent.Expression = Expression.Constant(Convert.ChangeType(expressionString2, Nullable.GetUnderlyingType(rhsExpressionComponent.Expression.Type) ?? rhsExpressionComponent.Expression.Type, CultureInfo.InvariantCulture), rhsExpressionComponent.Expression.Type);
+                        }
                         else if (expressionString2.All(x => "-0123456789".Contains(x)))
                         {
-                            if (rhsExpressionComponent.Expression != null && rhsExpressionComponent.Expression.Type == typeof(double))
-                            {
-                                lhsExpressionComponent.Expression = Expression.Constant(expressionString2.Parse<double>());
-                            }
-                            else if (rhsExpressionComponent.Expression != null && rhsExpressionComponent.Expression.Type == typeof(float))
-                            {
-                                lhsExpressionComponent.Expression = Expression.Constant(expressionString2.Parse<float>());
-                            }
-                            else
-                            {
-                                lhsExpressionComponent.Expression = Expression.Constant(expressionString2.Parse<Int32>());
-                            }
+                            lhsExpressionComponent.Expression = Expression.Constant(expressionString2.Parse<Int32>());
                         }
                         else if (expressionString2.All(x => "-0123456789.".Contains(x)))
                         {
@@ -272,20 +266,14 @@ namespace Universal.Common.Reflection
                         {
                             rhsExpressionComponent.Expression = Expression.Constant(expressionString2.Substring(1, expressionString2.Length - 2));
                         }
+                        else if (lhsExpressionComponent.Expression != null && expressionString2.All(x => "-0123456789.".Contains(x))
+                            && Type.GetTypeCode(Nullable.GetUnderlyingType(lhsExpressionComponent.Expression.Type) ?? lhsExpressionComponent.Expression.Type) is >= TypeCode.SByte and <= TypeCode.Decimal)
+                        {
+                            rhsExpressionComponent.Expression = Expression.Constant(Convert.ChangeType(expressionString2, Nullable.GetUnderlyingType(lhsExpressionComponent.Expression.Type) ?? lhsExpressionComponent.Expression.Type, CultureInfo.InvariantCulture), lhsExpressionComponent.Expression.Type);
+                        }
                         else if (expressionString2.All(x => "-0123456789".Contains(x)))
                         {
-                            if (lhsExpressionComponent.Expression != null && lhsExpressionComponent.Expression.Type == typeof(double))
-                            {
-                                rhsExpressionComponent.Expression = Expression.Constant(expressionString2.Parse<double>());
-                            }
-                            else if (lhsExpressionComponent.Expression != null && lhsExpressionComponent.Expression.Type == typeof(float))
-                            {
-                                rhsExpressionComponent.Expression = Expression.Constant(expressionString2.Parse<float>());
-                            }
-                            else
-                            {
-                                rhsExpressionComponent.Expression = Expression.Constant(expressionString2.Parse<Int32>());
-                            }
+                            rhsExpressionComponent.Expression = Expression.Constant(expressionString2.Parse<Int32>());
                         }
                         else if (expressionString2.All(x => "-0123456789.".Contains(x)))
                         {
@@ -394,9 +382,8 @@ namespace Universal.Common.Reflection
                 else if (expressionType == ExpressionType.MemberAccess)
                 {
                     var parameterName = expressionComponent.ExpressionString.Split(new[] { "." }, StringSplitOptions.RemoveEmptyEntries)[0].Trim();
-                    var memberName = expressionComponent.ExpressionString.Split(new[] { "." }, StringSplitOptions.RemoveEmptyEntries)[1].Trim();
                     var parameterExpression = parameterExpressions.Single(x => x.Name == parameterName);
-                    return Expression.MakeMemberAccess(parameterExpression, parameterExpression.Type.GetRuntimeFields().FirstOrDefault(x => x.Name == memberName) ?? (MemberInfo)parameterExpression.Type.GetRuntimeProperties().FirstOrDefault(x => x.Name == memberName) ?? parameterExpression.Type.GetRuntimeMethods().FirstOrDefault(x => x.Name == memberName));
+                    return expressionComponent.ExpressionString.Split(new[] { "." }, StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(x => x.Trim()).Aggregate((Expression)parameterExpression, (expression, memberName) => Expression.MakeMemberAccess(expression, expression.Type.GetRuntimeFields().FirstOrDefault(x => x.Name == memberName) ?? (MemberInfo)expression.Type.GetRuntimeProperties().FirstOrDefault(x => x.Name == memberName) ?? expression.Type.GetRuntimeMethods().FirstOrDefault(x => x.Name == memberName)));
                 }
 
                 throw new NotImplementedException();
@@ -432,13 +419,22 @@ namespace Universal.Common.Reflection
                 var level = 0;
                 var expressionComponents = new List<ExpressionComponent>();
                 var sb = new StringBuilder();
+                var quoted = false;
                 for (int i = 0; i <= expressionString.Length - 1; i++)
                 {
                     var c = expressionString[i];
+                    if (c == '"')
+                    {
+                        quoted = !quoted;
+                    }
                     // An opening parenthesis does not end a token. A name written directly before
                     // "(" stays in the buffer and is only emitted by a later space or ")", at the
-                    // deeper level.
-                    if (c == '(')
+                    // deeper level. Inside a quoted string every character is kept.
+                    if (quoted)
+                    {
+                        sb.Append(c);
+                    }
+                    else if (c == '(')
                     {
                         level += 1;
                     }
@@ -577,11 +573,11 @@ namespace Universal.Common.Reflection
             {
                 var modelParameter = expression.Parameters[0];
                 // Because the result type is object, a value-type member arrives wrapped in a
-                // Convert node rather than as a MemberAccess body. Such selectors end at the final
-                // ArgumentException.
-                if (expression.Body.NodeType == ExpressionType.MemberAccess)
+                // Convert node, which is unwrapped to reach the MemberAccess.
+                var body = expression.Body.NodeType == ExpressionType.Convert ? ((UnaryExpression)expression.Body).Operand : expression.Body;
+                if (body.NodeType == ExpressionType.MemberAccess)
                 {
-                    var memberExpression = (MemberExpression)expression.Body;
+                    var memberExpression = (MemberExpression)body;
                     if (typeof(FieldInfo).IsAssignableFrom(memberExpression.Member.GetType()))
                     {
                         var fieldInfo = (FieldInfo)memberExpression.Member;
