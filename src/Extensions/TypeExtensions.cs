@@ -39,8 +39,9 @@ namespace Universal.Common.Reflection.Extensions
         {
             // Literal and not init-only selects const fields only, since static readonly fields
             // are init-only. GetRawConstantValue returns the stored value, so an enum constant
-            // comes back as its underlying integer and Cast<T> can throw for it.
-            return Type.GetFields(bindingFlags).Where(x => x.IsLiteral && !x.IsInitOnly && x.FieldType.IsImplicitlyCastableTo(typeof(T))).Select(x => x.GetRawConstantValue()).Cast<T>().ToList();
+            // comes back as its underlying integer. Each value is converted to T as C# converts
+            // it, so an int constant can be read as a long.
+            return Type.GetFields(bindingFlags).Where(x => x.IsLiteral && !x.IsInitOnly && x.FieldType.IsImplicitlyCastableTo(typeof(T))).Select(x => (T)(dynamic)x.GetRawConstantValue()).ToList();
         }
 
         /// <summary>

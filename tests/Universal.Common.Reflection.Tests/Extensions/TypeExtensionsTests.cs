@@ -101,6 +101,7 @@ namespace Universal.Common.Reflection.Tests.Extensions
         {
             Assert.Equal(new object[] { 80, "localhost" }, typeof(Settings).GetConstants());
             Assert.Equal(new[] { 80 }, typeof(Settings).GetConstants<int>());
+            Assert.Equal(new[] { 80L }, typeof(Settings).GetConstants<long>());
         }
 
         [Fact]
