@@ -106,7 +106,7 @@ namespace Universal.Common.Reflection
                 {
                     return ExpressionType.Constant;
                 }
-                else if (Double.TryParse(expressionString, out var @double))
+                else if (Double.TryParse(expressionString, out _))
                 {
                     return ExpressionType.Constant;
                 }
@@ -206,12 +206,12 @@ namespace Universal.Common.Reflection
                 if (rhsExpressionComponent.Expression == null)
                 {
                     var rhsString = rhsExpressionComponent.ExpressionString;
-                    var lhsResolvedExpressionType = ResolveExpressionType(rhsString);
-                    if (lhsResolvedExpressionType == ExpressionType.Parameter)
+                    var rhsResolvedExpressionType = ResolveExpressionType(rhsString);
+                    if (rhsResolvedExpressionType == ExpressionType.Parameter)
                     {
                         rhsExpressionComponent.Expression = parameterExpressions.Single(x => x.Name == rhsString);
                     }
-                    else if (lhsResolvedExpressionType == ExpressionType.MemberAccess)
+                    else if (rhsResolvedExpressionType == ExpressionType.MemberAccess)
                     {
                         var parameterName = rhsString.Split(new[] { "." }, StringSplitOptions.RemoveEmptyEntries)[0].Trim();
                         var parameterExpression = parameterExpressions.Single(x => x.Name == parameterName);
@@ -397,17 +397,17 @@ namespace Universal.Common.Reflection
             {
                 // Surrounding parentheses are optional. "(a, b)" and "a" both work. Names are
                 // trimmed and taken in order.
-                var unparenthesisedParamaters = parts[0].Trim().TrimStart('(').TrimEnd(')').Split(new[] { "," }, StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim()).ToArray();
+                var unparenthesisedParameters = parts[0].Trim().TrimStart('(').TrimEnd(')').Split(new[] { "," }, StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim()).ToArray();
                 // Every lambda parameter needs a type, and no extra types are allowed. The i-th
                 // name gets parameterTypes[i].
-                if (unparenthesisedParamaters.Length != parameterTypes.Length)
+                if (unparenthesisedParameters.Length != parameterTypes.Length)
                 {
                     throw new ArgumentException("The parameter types must be specified for all lambda variables.");
                 }
-                for (var i = 0; i < unparenthesisedParamaters.Length; i++)
+                for (var i = 0; i < unparenthesisedParameters.Length; i++)
                 {
                     var parameterType = parameterTypes[i];
-                    var parameterName = unparenthesisedParamaters[i];
+                    var parameterName = unparenthesisedParameters[i];
                     var parameterExpression = Expression.Parameter(parameterType, parameterName);
                     parameterExpressions.Add(parameterExpression);
                 }
