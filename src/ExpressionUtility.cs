@@ -225,67 +225,67 @@ namespace Universal.Common.Reflection
                 // non-numeric opposite side, it becomes Int32, or Double when it has a dot.
                 if (lhsExpressionComponent.Expression == null)
                 {
-                    var expressionString2 = lhsExpressionComponent.ExpressionString;
-                    var expressionType2 = ResolveExpressionType(expressionString2);
-                    if (expressionType2 == ExpressionType.Constant)
+                    var lhsString = lhsExpressionComponent.ExpressionString;
+                    var lhsResolvedExpressionType = ResolveExpressionType(lhsString);
+                    if (lhsResolvedExpressionType == ExpressionType.Constant)
                     {
-                        if (expressionString2.Length >= 2 && expressionString2.First() == '"' && expressionString2.Last() == '"')
+                        if (lhsString.Length >= 2 && lhsString.First() == '"' && lhsString.Last() == '"')
                         {
-                            lhsExpressionComponent.Expression = Expression.Constant(expressionString2.Substring(1, expressionString2.Length - 2));
+                            lhsExpressionComponent.Expression = Expression.Constant(lhsString.Substring(1, lhsString.Length - 2));
                         }
-                        else if (rhsExpressionComponent.Expression != null && expressionString2.All(x => "-0123456789.".Contains(x))
+                        else if (rhsExpressionComponent.Expression != null && lhsString.All(x => "-0123456789.".Contains(x))
                             && Type.GetTypeCode(Nullable.GetUnderlyingType(rhsExpressionComponent.Expression.Type) ?? rhsExpressionComponent.Expression.Type) is >= TypeCode.SByte and <= TypeCode.Decimal)
                         {
-                            lhsExpressionComponent.Expression = Expression.Constant(Convert.ChangeType(expressionString2, Nullable.GetUnderlyingType(rhsExpressionComponent.Expression.Type) ?? rhsExpressionComponent.Expression.Type, CultureInfo.InvariantCulture), rhsExpressionComponent.Expression.Type);
+                            lhsExpressionComponent.Expression = Expression.Constant(Convert.ChangeType(lhsString, Nullable.GetUnderlyingType(rhsExpressionComponent.Expression.Type) ?? rhsExpressionComponent.Expression.Type, CultureInfo.InvariantCulture), rhsExpressionComponent.Expression.Type);
                         }
-                        else if (expressionString2.All(x => "-0123456789".Contains(x)))
+                        else if (lhsString.All(x => "-0123456789".Contains(x)))
                         {
-                            lhsExpressionComponent.Expression = Expression.Constant(expressionString2.Parse<Int32>());
+                            lhsExpressionComponent.Expression = Expression.Constant(lhsString.Parse<Int32>());
                         }
-                        else if (expressionString2.All(x => "-0123456789.".Contains(x)))
+                        else if (lhsString.All(x => "-0123456789.".Contains(x)))
                         {
-                            lhsExpressionComponent.Expression = Expression.Constant(expressionString2.Parse<Double>());
+                            lhsExpressionComponent.Expression = Expression.Constant(lhsString.Parse<Double>());
                         }
-                        else if (expressionString2 == "True" || expressionString2 == "False")
+                        else if (lhsString == "True" || lhsString == "False")
                         {
-                            lhsExpressionComponent.Expression = Expression.Constant(expressionString2.Parse<bool>());
+                            lhsExpressionComponent.Expression = Expression.Constant(lhsString.Parse<bool>());
                         }
                         else
                         {
-                            throw new ArgumentException($"{expressionString2} cannot be resolved as a constant expression.");
+                            throw new ArgumentException($"{lhsString} cannot be resolved as a constant expression.");
                         }
                     }
                 }
                 if (rhsExpressionComponent.Expression == null)
                 {
-                    var expressionString2 = rhsExpressionComponent.ExpressionString;
-                    var expressionType2 = ResolveExpressionType(expressionString2);
-                    if (expressionType2 == ExpressionType.Constant)
+                    var rhsString = rhsExpressionComponent.ExpressionString;
+                    var rhsResolvedExpressionType = ResolveExpressionType(rhsString);
+                    if (rhsResolvedExpressionType == ExpressionType.Constant)
                     {
-                        if (expressionString2.Length >= 2 && expressionString2.First() == '"' && expressionString2.Last() == '"')
+                        if (rhsString.Length >= 2 && rhsString.First() == '"' && rhsString.Last() == '"')
                         {
-                            rhsExpressionComponent.Expression = Expression.Constant(expressionString2.Substring(1, expressionString2.Length - 2));
+                            rhsExpressionComponent.Expression = Expression.Constant(rhsString.Substring(1, rhsString.Length - 2));
                         }
-                        else if (lhsExpressionComponent.Expression != null && expressionString2.All(x => "-0123456789.".Contains(x))
+                        else if (lhsExpressionComponent.Expression != null && rhsString.All(x => "-0123456789.".Contains(x))
                             && Type.GetTypeCode(Nullable.GetUnderlyingType(lhsExpressionComponent.Expression.Type) ?? lhsExpressionComponent.Expression.Type) is >= TypeCode.SByte and <= TypeCode.Decimal)
                         {
-                            rhsExpressionComponent.Expression = Expression.Constant(Convert.ChangeType(expressionString2, Nullable.GetUnderlyingType(lhsExpressionComponent.Expression.Type) ?? lhsExpressionComponent.Expression.Type, CultureInfo.InvariantCulture), lhsExpressionComponent.Expression.Type);
+                            rhsExpressionComponent.Expression = Expression.Constant(Convert.ChangeType(rhsString, Nullable.GetUnderlyingType(lhsExpressionComponent.Expression.Type) ?? lhsExpressionComponent.Expression.Type, CultureInfo.InvariantCulture), lhsExpressionComponent.Expression.Type);
                         }
-                        else if (expressionString2.All(x => "-0123456789".Contains(x)))
+                        else if (rhsString.All(x => "-0123456789".Contains(x)))
                         {
-                            rhsExpressionComponent.Expression = Expression.Constant(expressionString2.Parse<Int32>());
+                            rhsExpressionComponent.Expression = Expression.Constant(rhsString.Parse<Int32>());
                         }
-                        else if (expressionString2.All(x => "-0123456789.".Contains(x)))
+                        else if (rhsString.All(x => "-0123456789.".Contains(x)))
                         {
-                            rhsExpressionComponent.Expression = Expression.Constant(expressionString2.Parse<Double>());
+                            rhsExpressionComponent.Expression = Expression.Constant(rhsString.Parse<Double>());
                         }
-                        else if (expressionString2 == "True" || expressionString2 == "False")
+                        else if (rhsString == "True" || rhsString == "False")
                         {
-                            rhsExpressionComponent.Expression = Expression.Constant(expressionString2.Parse<bool>());
+                            rhsExpressionComponent.Expression = Expression.Constant(rhsString.Parse<bool>());
                         }
                         else
                         {
-                            throw new ArgumentException($"{expressionString2} cannot be resolved as a constant expression.");
+                            throw new ArgumentException($"{rhsString} cannot be resolved as a constant expression.");
                         }
                     }
                 }
