@@ -96,13 +96,13 @@ namespace Universal.Common.Reflection.Extensions
                         }
                     }
 
-                    var propertyInfos1 = subType.GetProperties(BindingFlags.FlattenHierarchy | BindingFlags.Instance | BindingFlags.Public)
+                    var newPropertyInfos = subType.GetProperties(BindingFlags.FlattenHierarchy | BindingFlags.Instance | BindingFlags.Public)
                       .Where(x => !propertyInfos.Contains(x));
 
                     // Each batch goes in at the front, so the last interface visited ends up first
                     // in the result. A property is left out only if the same PropertyInfo is
                     // already in the list.
-                    propertyInfos.InsertRange(0, propertyInfos1);
+                    propertyInfos.InsertRange(0, newPropertyInfos);
                 }
 
                 return propertyInfos.ToArray();
@@ -167,10 +167,10 @@ namespace Universal.Common.Reflection.Extensions
 
                 // A struct with no instance fields passes this test and is cached as blittable. An
                 // array field always fails it.
-                bool All = Type.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
+                bool AllFieldsBlittable = Type.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
                      .All(x => !x.FieldType.IsArray && IsBlittable(x.FieldType));
 
-                if (All)
+                if (AllFieldsBlittable)
                 {
                     BlittableTypes.Add(Type);
                     return true;
