@@ -97,7 +97,7 @@ namespace Universal.Common.Reflection.Emit.Extensions
             {
                 PropertyInfo InterfaceProperty = interfaceType.GetProperty(Property.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.FlattenHierarchy);
 
-                var PropertySetter = classType.DefineProperty(Property.Name, Property.Attributes, Property.PropertyType, null);
+                var PropertyBuilder = classType.DefineProperty(Property.Name, Property.Attributes, Property.PropertyType, null);
 
                 if (Property.GetGetMethod(true) != null && Property.GetGetMethod(true).IsPublic)
                 {
@@ -115,7 +115,7 @@ namespace Universal.Common.Reflection.Emit.Extensions
                     GetMethodILGenerator.EmitCall(Property.GetGetMethod().IsStatic ? OpCodes.Call : OpCodes.Callvirt, Property.GetGetMethod(), Type.EmptyTypes);
                     GetMethodILGenerator.Emit(OpCodes.Ret);
 
-                    PropertySetter.SetGetMethod(GetMethod);
+                    PropertyBuilder.SetGetMethod(GetMethod);
                     if (InterfaceProperty != null && InterfaceProperty.GetGetMethod(true) != null && InterfaceProperty.GetGetMethod(true).IsPublic)
                     {
                         classType.DefineMethodOverride(GetMethod, InterfaceProperty.GetGetMethod());
@@ -137,7 +137,7 @@ namespace Universal.Common.Reflection.Emit.Extensions
                     SetMethodILGenerator.EmitCall(Property.GetSetMethod().IsStatic ? OpCodes.Call : OpCodes.Callvirt, Property.GetSetMethod(), Type.EmptyTypes);
                     SetMethodILGenerator.Emit(OpCodes.Ret);
 
-                    PropertySetter.SetSetMethod(SetMethod);
+                    PropertyBuilder.SetSetMethod(SetMethod);
                     if (InterfaceProperty != null && InterfaceProperty.GetSetMethod(true) != null && InterfaceProperty.GetSetMethod(true).IsPublic)
                     {
                         classType.DefineMethodOverride(SetMethod, InterfaceProperty.GetSetMethod());
@@ -153,21 +153,21 @@ namespace Universal.Common.Reflection.Emit.Extensions
 
                 MethodBuilder MethodOverride = classType.DefineMethod(Method.Name, MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.Family | MethodAttributes.FamANDAssem, Method.ReturnType, Method.GetParameters().Select(x => x.ParameterType).ToArray());
 
-                ILGenerator IO = MethodOverride.GetILGenerator();
+                ILGenerator MethodILGenerator = MethodOverride.GetILGenerator();
                 // A static method is called directly, without the wrapped object.
                 if (!Method.IsStatic)
                 {
-                    IO.Emit(OpCodes.Ldarg_0);
-                    IO.Emit(OpCodes.Ldfld, Field);
+                    MethodILGenerator.Emit(OpCodes.Ldarg_0);
+                    MethodILGenerator.Emit(OpCodes.Ldfld, Field);
                 }
                 for (int i = 0; i < Method.GetParameters().Length; i++)
                 {
                     // The arguments are 1-based because argument 0 is the proxy itself. The short
                     // cast limits this to 32767 parameters.
-                    IO.Emit(OpCodes.Ldarg, (short)(i + 1));
+                    MethodILGenerator.Emit(OpCodes.Ldarg, (short)(i + 1));
                 }
-                IO.EmitCall(Method.IsStatic ? OpCodes.Call : OpCodes.Callvirt, Method, Type.EmptyTypes);
-                IO.Emit(OpCodes.Ret);
+                MethodILGenerator.EmitCall(Method.IsStatic ? OpCodes.Call : OpCodes.Callvirt, Method, Type.EmptyTypes);
+                MethodILGenerator.Emit(OpCodes.Ret);
 
                 if (InterfaceMethod != null)
                 {
@@ -190,15 +190,15 @@ namespace Universal.Common.Reflection.Emit.Extensions
                 {
                     MethodBuilder EventOverride = classType.DefineMethod("add_" + Event.Name, MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.Family | MethodAttributes.SpecialName | MethodAttributes.Virtual | MethodAttributes.FamANDAssem, null, new Type[] { Event.EventHandlerType });
 
-                    ILGenerator IO = EventOverride.GetILGenerator();
+                    ILGenerator AddMethodILGenerator = EventOverride.GetILGenerator();
                     if (!Event.GetAddMethod().IsStatic)
                     {
-                        IO.Emit(OpCodes.Ldarg_0);
-                        IO.Emit(OpCodes.Ldfld, Field);
+                        AddMethodILGenerator.Emit(OpCodes.Ldarg_0);
+                        AddMethodILGenerator.Emit(OpCodes.Ldfld, Field);
                     }
-                    IO.Emit(OpCodes.Ldarg_1);
-                    IO.EmitCall(Event.GetAddMethod().IsStatic ? OpCodes.Call : OpCodes.Callvirt, Event.GetAddMethod(), Type.EmptyTypes);
-                    IO.Emit(OpCodes.Ret);
+                    AddMethodILGenerator.Emit(OpCodes.Ldarg_1);
+                    AddMethodILGenerator.EmitCall(Event.GetAddMethod().IsStatic ? OpCodes.Call : OpCodes.Callvirt, Event.GetAddMethod(), Type.EmptyTypes);
+                    AddMethodILGenerator.Emit(OpCodes.Ret);
 
                     EventBuilder.SetAddOnMethod(EventOverride);
                     if (InterfaceEvent != null)
@@ -214,15 +214,15 @@ namespace Universal.Common.Reflection.Emit.Extensions
                 {
                     MethodBuilder EventOverride = classType.DefineMethod("remove_" + Event.Name, MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.Family | MethodAttributes.SpecialName | MethodAttributes.Virtual | MethodAttributes.FamANDAssem, null, new Type[] { Event.EventHandlerType });
 
-                    ILGenerator IO = EventOverride.GetILGenerator();
+                    ILGenerator RemoveMethodILGenerator = EventOverride.GetILGenerator();
                     if (!Event.GetRemoveMethod().IsStatic)
                     {
-                        IO.Emit(OpCodes.Ldarg_0);
-                        IO.Emit(OpCodes.Ldfld, Field);
+                        RemoveMethodILGenerator.Emit(OpCodes.Ldarg_0);
+                        RemoveMethodILGenerator.Emit(OpCodes.Ldfld, Field);
                     }
-                    IO.Emit(OpCodes.Ldarg_1);
-                    IO.EmitCall(Event.GetRemoveMethod().IsStatic ? OpCodes.Call : OpCodes.Callvirt, Event.GetRemoveMethod(), Type.EmptyTypes);
-                    IO.Emit(OpCodes.Ret);
+                    RemoveMethodILGenerator.Emit(OpCodes.Ldarg_1);
+                    RemoveMethodILGenerator.EmitCall(Event.GetRemoveMethod().IsStatic ? OpCodes.Call : OpCodes.Callvirt, Event.GetRemoveMethod(), Type.EmptyTypes);
+                    RemoveMethodILGenerator.Emit(OpCodes.Ret);
 
                     EventBuilder.SetRemoveOnMethod(EventOverride);
                     if (InterfaceEvent != null)
