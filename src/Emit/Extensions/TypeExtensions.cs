@@ -218,15 +218,15 @@ namespace Universal.Common.Reflection.Emit.Extensions
 
             // Define an override for all methods declared on the interface or its base interfaces that were not already overridden
             // during property and event implementation.
-            foreach (MethodInfo implmentedMethodInfo in interfaceType.GetInterfaces().Prepend(interfaceType).SelectMany(x => x.GetMethods(BindingFlags.Instance | BindingFlags.Public |
+            foreach (MethodInfo implementedMethodInfo in interfaceType.GetInterfaces().Prepend(interfaceType).SelectMany(x => x.GetMethods(BindingFlags.Instance | BindingFlags.Public |
                 BindingFlags.NonPublic | BindingFlags.FlattenHierarchy)).Except(overriddenMethodInfos))
             {
-                MethodBuilder implementedMethodBuilder = builder.DefineMethod(implmentedMethodInfo.Name, MethodAttributes.FamANDAssem |
-                    MethodAttributes.Family | MethodAttributes.Virtual, implmentedMethodInfo.ReturnType,
-                    implmentedMethodInfo.GetParameters().Select(x => x.ParameterType).ToArray());
+                MethodBuilder implementedMethodBuilder = builder.DefineMethod(implementedMethodInfo.Name, MethodAttributes.FamANDAssem |
+                    MethodAttributes.Family | MethodAttributes.Virtual, implementedMethodInfo.ReturnType,
+                    implementedMethodInfo.GetParameters().Select(x => x.ParameterType).ToArray());
                 implementedMethodBuilder.GetILGenerator().ThrowException(typeof(NotImplementedException));
 
-                builder.DefineMethodOverride(implementedMethodBuilder, implmentedMethodInfo);
+                builder.DefineMethodOverride(implementedMethodBuilder, implementedMethodInfo);
             }
 
             // The type is only cached after it is created, so a failure during building leaves
