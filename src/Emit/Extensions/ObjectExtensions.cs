@@ -80,7 +80,7 @@ namespace Universal.Common.Reflection.Emit.Extensions
             // The constructor takes the wrapped object and stores it in the public Object field,
             // which every forwarding method reads.
             ConstructorBuilder
-                Constructor = classType.DefineConstructor(MethodAttributes.Public | MethodAttributes.Family | MethodAttributes.SpecialName | MethodAttributes.RTSpecialName | MethodAttributes.FamANDAssem, CallingConventions.Standard, new[] { objectType });
+                Constructor = classType.DefineConstructor(MethodAttributes.Public | MethodAttributes.SpecialName | MethodAttributes.RTSpecialName, CallingConventions.Standard, new[] { objectType });
 
             ILGenerator
                 ConstructorILGenerator = Constructor.GetILGenerator();
@@ -102,7 +102,7 @@ namespace Universal.Common.Reflection.Emit.Extensions
                 if (Property.GetGetMethod(true) != null && Property.GetGetMethod(true).IsPublic)
                 {
                     MethodBuilder
-                        GetMethod = classType.DefineMethod("get_" + Property.Name, MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.Family | MethodAttributes.SpecialName | MethodAttributes.Virtual | MethodAttributes.FamANDAssem, Property.PropertyType, Type.EmptyTypes);
+                        GetMethod = classType.DefineMethod("get_" + Property.Name, MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName | MethodAttributes.Virtual, Property.PropertyType, Type.EmptyTypes);
 
                     ILGenerator GetMethodILGenerator = GetMethod.GetILGenerator();
                     // Callvirt on the instance field works for reference types only. A static
@@ -125,7 +125,7 @@ namespace Universal.Common.Reflection.Emit.Extensions
                 if (Property.GetSetMethod(true) != null && Property.GetSetMethod(true).IsPublic)
                 {
                     MethodBuilder
-                        SetMethod = classType.DefineMethod("set_" + Property.Name, MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.Family | MethodAttributes.SpecialName | MethodAttributes.Virtual | MethodAttributes.FamANDAssem, null, new Type[] { Property.PropertyType });
+                        SetMethod = classType.DefineMethod("set_" + Property.Name, MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName | MethodAttributes.Virtual, null, new Type[] { Property.PropertyType });
 
                     ILGenerator SetMethodILGenerator = SetMethod.GetILGenerator();
                     if (!Property.GetSetMethod().IsStatic)
@@ -151,7 +151,7 @@ namespace Universal.Common.Reflection.Emit.Extensions
             {
                 var InterfaceMethod = interfaceType.GetMethod(Method.Name, Method.GetParameters().Select(x => x.ParameterType).ToArray());
 
-                MethodBuilder MethodOverride = classType.DefineMethod(Method.Name, MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.Family | MethodAttributes.FamANDAssem, Method.ReturnType, Method.GetParameters().Select(x => x.ParameterType).ToArray());
+                MethodBuilder MethodOverride = classType.DefineMethod(Method.Name, MethodAttributes.Public | MethodAttributes.Virtual, Method.ReturnType, Method.GetParameters().Select(x => x.ParameterType).ToArray());
 
                 ILGenerator MethodILGenerator = MethodOverride.GetILGenerator();
                 // A static method is called directly, without the wrapped object.
@@ -188,7 +188,7 @@ namespace Universal.Common.Reflection.Emit.Extensions
                 // C#.
                 if (Event.GetAddMethod(true).IsPublic)
                 {
-                    MethodBuilder EventOverride = classType.DefineMethod("add_" + Event.Name, MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.Family | MethodAttributes.SpecialName | MethodAttributes.Virtual | MethodAttributes.FamANDAssem, null, new Type[] { Event.EventHandlerType });
+                    MethodBuilder EventOverride = classType.DefineMethod("add_" + Event.Name, MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName | MethodAttributes.Virtual, null, new Type[] { Event.EventHandlerType });
 
                     ILGenerator AddMethodILGenerator = EventOverride.GetILGenerator();
                     if (!Event.GetAddMethod().IsStatic)
@@ -212,7 +212,7 @@ namespace Universal.Common.Reflection.Emit.Extensions
 
                 if (Event.GetRemoveMethod(true).IsPublic)
                 {
-                    MethodBuilder EventOverride = classType.DefineMethod("remove_" + Event.Name, MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.Family | MethodAttributes.SpecialName | MethodAttributes.Virtual | MethodAttributes.FamANDAssem, null, new Type[] { Event.EventHandlerType });
+                    MethodBuilder EventOverride = classType.DefineMethod("remove_" + Event.Name, MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName | MethodAttributes.Virtual, null, new Type[] { Event.EventHandlerType });
 
                     ILGenerator RemoveMethodILGenerator = EventOverride.GetILGenerator();
                     if (!Event.GetRemoveMethod().IsStatic)

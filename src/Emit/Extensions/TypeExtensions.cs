@@ -49,10 +49,10 @@ namespace Universal.Common.Reflection.Emit.Extensions
 
             // This parameterless constructor leaves every field at its default, so the hash then
             // counts only value-type fields.
-            builder.DefineDefaultConstructor(MethodAttributes.FamANDAssem | MethodAttributes.Family | 
+            builder.DefineDefaultConstructor(MethodAttributes.Public | 
                 MethodAttributes.SpecialName);
 
-            ConstructorBuilder constructorBuilder = builder.DefineConstructor(MethodAttributes.FamANDAssem | MethodAttributes.Family | 
+            ConstructorBuilder constructorBuilder = builder.DefineConstructor(MethodAttributes.Public | 
                     MethodAttributes.SpecialName,
                 CallingConventions.Standard,
                 new[] { interfaceType });
@@ -61,8 +61,8 @@ namespace Universal.Common.Reflection.Emit.Extensions
             MethodInfo getHashCodeMethod = typeof(ValueType).GetMethod("GetHashCode", BindingFlags.Instance | BindingFlags.Public);
             // This replaces ValueType.GetHashCode, which would otherwise hash through reflection
             // over the fields.
-            MethodBuilder getHashCodeMethodBuilder = builder.DefineMethod(getHashCodeMethod.Name, MethodAttributes.FamANDAssem 
-                | MethodAttributes.Family | MethodAttributes.Virtual, CallingConventions.HasThis, typeof(int), Type.EmptyTypes);
+            MethodBuilder getHashCodeMethodBuilder = builder.DefineMethod(getHashCodeMethod.Name, MethodAttributes.Public 
+                | MethodAttributes.Virtual, CallingConventions.HasThis, typeof(int), Type.EmptyTypes);
             ILGenerator getHashCodeIlGen = getHashCodeMethodBuilder.GetILGenerator();
             getHashCodeIlGen.Emit(OpCodes.Ldc_I4_0);
 
@@ -154,7 +154,7 @@ namespace Universal.Common.Reflection.Emit.Extensions
                 PropertyBuilder interfacePropertyBuilder = builder.DefineProperty(propertyInfo.Name,
                     propertyInfo.Attributes, propertyInfo.PropertyType, null);
                 MethodBuilder interfacePropertyGetterBuilder = builder.DefineMethod($"get_{propertyInfo.Name}",
-                    MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.HideBySig |
+                    MethodAttributes.Public | MethodAttributes.HideBySig |
                     MethodAttributes.SpecialName | MethodAttributes.Virtual, propertyInfo.PropertyType, Type.EmptyTypes);
                 ILGenerator interfacePropertyGetterIlGen = interfacePropertyGetterBuilder.GetILGenerator();
                 interfacePropertyGetterIlGen.Emit(OpCodes.Ldarg_0);
@@ -172,7 +172,7 @@ namespace Universal.Common.Reflection.Emit.Extensions
                 // The setter writes the field directly, so after construction the stored value can
                 // be changed through it and the hash changes too.
                 MethodBuilder interfacePropertySetterBuilder = builder.DefineMethod($"set_{propertyInfo.Name}",
-                    MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.HideBySig |
+                    MethodAttributes.Public | MethodAttributes.HideBySig |
                     MethodAttributes.SpecialName | MethodAttributes.Virtual, null, new[] { propertyInfo.PropertyType });
                 ILGenerator interfacePropertySetterIlGen = interfacePropertySetterBuilder.GetILGenerator();
                 interfacePropertySetterIlGen.Emit(OpCodes.Ldarg_0);
@@ -198,8 +198,8 @@ namespace Universal.Common.Reflection.Emit.Extensions
                 BindingFlags.FlattenHierarchy)))
             {
                 EventBuilder eventBuilder = builder.DefineEvent(eventInfo.Name, eventInfo.Attributes, eventInfo.EventHandlerType);
-                MethodBuilder addEventBuilder = builder.DefineMethod($"add_{eventInfo.Name}", MethodAttributes.FamANDAssem | 
-                    MethodAttributes.Family | MethodAttributes.HideBySig | MethodAttributes.SpecialName | MethodAttributes.Virtual, null,
+                MethodBuilder addEventBuilder = builder.DefineMethod($"add_{eventInfo.Name}", MethodAttributes.Public | 
+                    MethodAttributes.HideBySig | MethodAttributes.SpecialName | MethodAttributes.Virtual, null,
                     new[] { eventInfo.EventHandlerType });
                 // Event add and remove always throw, so subscribing to a proxy fails at runtime.
                 addEventBuilder.GetILGenerator().ThrowException(typeof(NotImplementedException));
@@ -207,8 +207,8 @@ namespace Universal.Common.Reflection.Emit.Extensions
                 builder.DefineMethodOverride(addEventBuilder, eventInfo.AddMethod);
                 overriddenMethodInfos.Add(eventInfo.AddMethod);
 
-                MethodBuilder removeEventBuilder = builder.DefineMethod($"remove_{eventInfo.Name}", MethodAttributes.FamANDAssem |
-                    MethodAttributes.Family | MethodAttributes.HideBySig | MethodAttributes.SpecialName | MethodAttributes.Virtual, null,
+                MethodBuilder removeEventBuilder = builder.DefineMethod($"remove_{eventInfo.Name}", MethodAttributes.Public |
+                    MethodAttributes.HideBySig | MethodAttributes.SpecialName | MethodAttributes.Virtual, null,
                     new[] { eventInfo.EventHandlerType });
                 removeEventBuilder.GetILGenerator().ThrowException(typeof(NotImplementedException));
                 eventBuilder.SetRemoveOnMethod(removeEventBuilder);
@@ -221,8 +221,8 @@ namespace Universal.Common.Reflection.Emit.Extensions
             foreach (MethodInfo implementedMethodInfo in interfaceType.GetInterfaces().Prepend(interfaceType).SelectMany(x => x.GetMethods(BindingFlags.Instance | BindingFlags.Public |
                 BindingFlags.NonPublic | BindingFlags.FlattenHierarchy)).Except(overriddenMethodInfos))
             {
-                MethodBuilder implementedMethodBuilder = builder.DefineMethod(implementedMethodInfo.Name, MethodAttributes.FamANDAssem |
-                    MethodAttributes.Family | MethodAttributes.Virtual, implementedMethodInfo.ReturnType,
+                MethodBuilder implementedMethodBuilder = builder.DefineMethod(implementedMethodInfo.Name, MethodAttributes.Public |
+                    MethodAttributes.Virtual, implementedMethodInfo.ReturnType,
                     implementedMethodInfo.GetParameters().Select(x => x.ParameterType).ToArray());
                 implementedMethodBuilder.GetILGenerator().ThrowException(typeof(NotImplementedException));
 
