@@ -116,6 +116,14 @@ namespace Universal.Common.Reflection
                 throw new NotImplementedException($"Cannot resolve {expressionString} to an expression type.");
             }
 
+            // Follows a dotted path such as "x.Name.Length" from the parameter: the text before the
+            // first dot names the parameter, and each later part a member of the previous result.
+            // Each member is looked up by name: fields first, then properties, then methods.
+            Expression ResolveMemberPath(ParameterExpression parameterExpression, string memberPath)
+            {
+                return memberPath.Split(new[] { "." }, StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(x => x.Trim()).Aggregate((Expression)parameterExpression, (expression, memberName) => Expression.MakeMemberAccess(expression, expression.Type.GetRuntimeFields().FirstOrDefault(x => x.Name == memberName) ?? (MemberInfo)expression.Type.GetRuntimeProperties().FirstOrDefault(x => x.Name == memberName) ?? expression.Type.GetRuntimeMethods().FirstOrDefault(x => x.Name == memberName)));
+            }
+
             // Builds a binary node from left operand, operator and right operand. Components that
             // already carry an Expression, such as results of inner parenthesised groups, are used
             // as they are.
@@ -195,12 +203,9 @@ namespace Universal.Common.Reflection
                     }
                     else if (lhsResolvedExpressionType == ExpressionType.MemberAccess)
                     {
-                        // The text before the first dot names the parameter, and each later part a
-                        // member of the previous result. Each member is looked up by name: fields
-                        // first, then properties, then methods.
                         var parameterName = lhsString.Split(new[] { "." }, StringSplitOptions.RemoveEmptyEntries)[0].Trim();
                         var parameterExpression = parameterExpressions.Single(x => x.Name == parameterName);
-                        lhsExpressionComponent.Expression = lhsString.Split(new[] { "." }, StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(x => x.Trim()).Aggregate((Expression)parameterExpression, (expression, memberName) => Expression.MakeMemberAccess(expression, expression.Type.GetRuntimeFields().FirstOrDefault(x => x.Name == memberName) ?? (MemberInfo)expression.Type.GetRuntimeProperties().FirstOrDefault(x => x.Name == memberName) ?? expression.Type.GetRuntimeMethods().FirstOrDefault(x => x.Name == memberName)));
+                        lhsExpressionComponent.Expression = ResolveMemberPath(parameterExpression, lhsString);
                     }
                 }
                 if (rhsExpressionComponent.Expression == null)
@@ -215,7 +220,7 @@ namespace Universal.Common.Reflection
                     {
                         var parameterName = rhsString.Split(new[] { "." }, StringSplitOptions.RemoveEmptyEntries)[0].Trim();
                         var parameterExpression = parameterExpressions.Single(x => x.Name == parameterName);
-                        rhsExpressionComponent.Expression = rhsString.Split(new[] { "." }, StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(x => x.Trim()).Aggregate((Expression)parameterExpression, (expression, memberName) => Expression.MakeMemberAccess(expression, expression.Type.GetRuntimeFields().FirstOrDefault(x => x.Name == memberName) ?? (MemberInfo)expression.Type.GetRuntimeProperties().FirstOrDefault(x => x.Name == memberName) ?? expression.Type.GetRuntimeMethods().FirstOrDefault(x => x.Name == memberName)));
+                        rhsExpressionComponent.Expression = ResolveMemberPath(parameterExpression, rhsString);
                     }
                 }
 
@@ -383,7 +388,7 @@ namespace Universal.Common.Reflection
                 {
                     var parameterName = expressionComponent.ExpressionString.Split(new[] { "." }, StringSplitOptions.RemoveEmptyEntries)[0].Trim();
                     var parameterExpression = parameterExpressions.Single(x => x.Name == parameterName);
-                    return expressionComponent.ExpressionString.Split(new[] { "." }, StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(x => x.Trim()).Aggregate((Expression)parameterExpression, (expression, memberName) => Expression.MakeMemberAccess(expression, expression.Type.GetRuntimeFields().FirstOrDefault(x => x.Name == memberName) ?? (MemberInfo)expression.Type.GetRuntimeProperties().FirstOrDefault(x => x.Name == memberName) ?? expression.Type.GetRuntimeMethods().FirstOrDefault(x => x.Name == memberName)));
+                    return ResolveMemberPath(parameterExpression, expressionComponent.ExpressionString);
                 }
 
                 throw new NotImplementedException();
