@@ -193,8 +193,11 @@ namespace Universal.Common.Reflection.Emit.Extensions
             getHashCodeIlGen.Emit(OpCodes.Ret);
             builder.DefineMethodOverride(getHashCodeMethodBuilder, getHashCodeMethod);
 
+            // The interface and all of its base interfaces, whose events and methods are implemented below.
+            Type[] interfaceTypes = interfaceType.GetInterfaces().Prepend(interfaceType).ToArray();
+
             // Implement interface events, including those declared on base interfaces.
-            foreach (EventInfo eventInfo in interfaceType.GetInterfaces().Prepend(interfaceType).SelectMany(x => x.GetEvents(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic |
+            foreach (EventInfo eventInfo in interfaceTypes.SelectMany(x => x.GetEvents(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic |
                 BindingFlags.FlattenHierarchy)))
             {
                 EventBuilder eventBuilder = builder.DefineEvent(eventInfo.Name, eventInfo.Attributes, eventInfo.EventHandlerType);
@@ -218,7 +221,7 @@ namespace Universal.Common.Reflection.Emit.Extensions
 
             // Define an override for all methods declared on the interface or its base interfaces that were not already overridden
             // during property and event implementation.
-            foreach (MethodInfo implementedMethodInfo in interfaceType.GetInterfaces().Prepend(interfaceType).SelectMany(x => x.GetMethods(BindingFlags.Instance | BindingFlags.Public |
+            foreach (MethodInfo implementedMethodInfo in interfaceTypes.SelectMany(x => x.GetMethods(BindingFlags.Instance | BindingFlags.Public |
                 BindingFlags.NonPublic | BindingFlags.FlattenHierarchy)).Except(overriddenMethodInfos))
             {
                 MethodBuilder implementedMethodBuilder = builder.DefineMethod(implementedMethodInfo.Name, MethodAttributes.Public |
